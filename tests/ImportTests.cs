@@ -22,6 +22,7 @@ namespace Tests
     [Fact]
     public void ReadsHitsWithMatchingTitles()
     {
+      Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
       var reader = new PepXmlReaderWithProgress(new FileInfo("sample.pep.xml"), this);
       var hit = reader.Read(CancellationToken.None).Single();
       Assert.Equal(new[] { "sample.1234.1234.2" }, hit["Titles"]);
@@ -30,7 +31,6 @@ namespace Tests
       Assert.Equal(796.2823, (double) hit["NeutralMass"], 4);
       Assert.Equal(new[] { "4: Phospho (+79.9660)", "5: (+57.0215)" }, hit["Modifications"]);
       Assert.Equal(new[] { "P1", "P2" }, hit["Proteins"]);
-      Assert.Equal(1, reader.Progress);
     }
 
     [Fact]

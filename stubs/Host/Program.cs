@@ -1,4 +1,4 @@
-// Stands in for Progenesis QI: loads the plug-in's protein id import methods, calls them and prints the hits.
+// Stands in for Progenesis QI: runs the plug-in's import methods and prints the hits.
 namespace Host
 {
   #region using

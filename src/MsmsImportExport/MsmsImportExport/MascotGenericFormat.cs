@@ -45,7 +45,7 @@ namespace MsmsImportExport
     {
       entries = new List<MascotGenericFormatEntry>();
       MascotGenericFormatEntry entry = null;
-      foreach (var line in System.IO.File.ReadLines(mgfFileInfo.FullName).Select(line => line.Trim()))
+      foreach (var line in File.ReadLines(mgfFileInfo.FullName).Select(line => line.Trim()))
       {
         var separator = line.IndexOf('=');
         if (line == "BEGIN IONS")
@@ -76,7 +76,7 @@ namespace MsmsImportExport
 
   public class SkipFileException : Exception
   {
-    private SkipFileException() : base(@"The searched MGF file was not found.")
+    private SkipFileException() : base(@"MGF file not found.")
     {
     }
 

@@ -40,7 +40,7 @@ namespace MsmsImportExport
     {
       var attribute = element.Attribute(name);
       if (attribute == null)
-        throw new XmlException(element.Name.LocalName + @" has no attribute " + name);
+        throw new XmlException(@"Missing attribute " + name);
       return attribute;
     }
 

@@ -2,6 +2,7 @@ namespace ProteomeDiscoverer1_4
 {
   #region using
 
+  using System.Globalization;
   using System.Linq;
   using System.Text.RegularExpressions;
   using System.Xml.Linq;
@@ -33,7 +34,7 @@ namespace ProteomeDiscoverer1_4
         .SelectMany(match =>
         {
           var residues = match.Groups["residues"].Value.Replace(", ", "");
-          var deltaMass = double.Parse(match.Groups["delta"].Value);
+          var deltaMass = double.Parse(match.Groups["delta"].Value, CultureInfo.InvariantCulture);
           return residues.Select(residue =>
           {
             var totalMass = residue.ResidueMass() + deltaMass;

@@ -57,7 +57,7 @@ namespace ProteomeDiscoverer1_4
       var assumedCharge = (int) spectrumQuery.RequiredAttributeAsNumber(assumedChargeAttribute);
       var precursorMass = spectrumQuery.RequiredAttributeAsNumber(precursorNeutralMassAttribute);
       var massCharge = MassCharge.FromMHPlus(precursorMass, assumedCharge);
-      var retentionTime = TimeSpan.FromMinutes(spectrumQuery.RequiredAttributeAsNumber(retentionTimeInSecondsAttribute));
+      var retentionTime = TimeSpan.FromSeconds(spectrumQuery.RequiredAttributeAsNumber(retentionTimeInSecondsAttribute));
       
       return new QueryMatchingDetails(startScan, massCharge, assumedCharge, retentionTime);
     }
