@@ -28,8 +28,8 @@ namespace ProteomeDiscoverer1_4
     {
       var progressForm = new ReaderProgress();
       var invoker = new InvokeOnControlThread(progressForm);
-      var reader = new MultiFileReader(@file =>
-        new PepXmlReaderWithProgress(@file, new UseFindMgfFileDialog(invoker)), fileNames);
+      var reader = new MultiFileReader(file =>
+        new PepXmlReaderWithProgress(file, new UseFindMgfFileDialog(invoker)), fileNames);
       progressForm.Run(reader);
       return reader.Hits;
     }
