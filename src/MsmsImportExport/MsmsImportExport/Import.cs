@@ -14,7 +14,7 @@ namespace MsmsImportExport
 
   public interface IReadSearchResultsFile : IDisposable
   {
-    IEnumerable<PeptideSearchHit> Read(CancellationToken cancellationState);
+    IEnumerable<PeptideSearchHit> Read(CancellationToken cancellationToken);
   }
 
   public interface IRecordProgress
@@ -37,7 +37,7 @@ namespace MsmsImportExport
 
     public IEnumerable<PeptideSearchHit> Hits { get { return hits; } }
 
-    public void Read(CancellationToken cancellationState, Action<double> showProgress)
+    public void Read(CancellationToken cancellationToken, Action<double> showProgress)
     {
       var allHits = new List<PeptideSearchHit>();
       for (var filesDone = 0; filesDone < fileNames.Length; filesDone++)
@@ -50,7 +50,7 @@ namespace MsmsImportExport
             progress.ProgressUpdated += (sender, e) => showProgress((filesBefore + progress.Progress) / fileNames.Length);
           try
           {
-            allHits.AddRange(reader.Read(cancellationState));
+            allHits.AddRange(reader.Read(cancellationToken));
           }
           catch (SkipFileException)
           {

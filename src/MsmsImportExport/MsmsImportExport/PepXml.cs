@@ -118,7 +118,7 @@ namespace MsmsImportExport
       this.modificationTableReader = modificationTableReader;
     }
 
-    public IEnumerable<PeptideSearchHit> ReadHits(IRecordProgress progress, CancellationToken cancellationState)
+    public IEnumerable<PeptideSearchHit> ReadHits(IRecordProgress progress, CancellationToken cancellationToken)
     {
       var document = XDocument.Load(textReader);
       var modificationTable = new PepXmlModificationTable();
@@ -128,7 +128,7 @@ namespace MsmsImportExport
       var hits = new List<PeptideSearchHit>();
       for (var i = 0; i < queries.Count; i++)
       {
-        cancellationState.ThrowIfCancellationRequested();
+        cancellationToken.ThrowIfCancellationRequested();
         var titles = titleReader.PossibleTitles(queries[i]).ToArray();
         hits.AddRange(queries[i].Descendants(pepXml + "search_hit").Select(hit => ReadHit(hit, titles, modificationTable)));
         progress.Progress = (i + 1.0) / queries.Count;

@@ -26,7 +26,7 @@ namespace ProteomeDiscoverer1_4
     /// <summary>
     /// <see cref="IReadSearchResultsFile.Read"/>
     /// </summary>
-    public IEnumerable<PeptideSearchHit> Read(CancellationToken cancellationState)
+    public IEnumerable<PeptideSearchHit> Read(CancellationToken cancellationToken)
     {
       using (var fileStream = pepXmlFileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.Read))
       using (var fileReader = new StreamReader(fileStream))
@@ -35,7 +35,7 @@ namespace ProteomeDiscoverer1_4
         var pepXmlReader = new PepXmlReader(fileReader, new[] { "ionscore", "xcorr" }, queryTitleReader,
           new RecalculateNeutralMassFromSequenceAndModifications(),
           new ProteomeDiscovererPepXmlModificationTableReader());
-        return pepXmlReader.ReadHits(this, cancellationState);
+        return pepXmlReader.ReadHits(this, cancellationToken);
       }
     }
 
