@@ -8,7 +8,7 @@ namespace ProteomeDiscoverer1_4
   #endregion
 
   /// <summary>
-  /// Implement <see cref="IValidatePepXmlNeutralMasses"/> interface to recalulate the neutralMass of a peptide from its sequence and
+  /// Implement <see cref="IValidatePepXmlNeutralMasses"/> interface to recalculate the neutralMass of a peptide from its sequence and
   /// modifications mass values.
   /// </summary>
   public class RecalculateNeutralMassFromSequenceAndModifications : IValidatePepXmlNeutralMasses
