@@ -173,7 +173,7 @@ namespace MsmsImportExport
   public static class Masses
   {
     private const double Water = 18.010565;
-    private const string residues = "GASPVTCLINDQKEMHFRYW";
+    private const string Residues = "GASPVTCLINDQKEMHFRYW";
     private static readonly double[] residueMasses =
     {
       57.02146, 71.03711, 87.03203, 97.05276, 99.06841, 101.04768, 103.00919, 113.08406, 113.08406, 114.04293,
@@ -182,7 +182,7 @@ namespace MsmsImportExport
 
     public static double ResidueMass(this char residue)
     {
-      return residueMasses[residues.IndexOf(residue)];
+      return residueMasses[Residues.IndexOf(residue)];
     }
 
     public static double MonoisotopicProteinMass(this string sequence, IEnumerable<PeptideModificationWithMass> modifications)
